@@ -1,0 +1,10 @@
+namespace LanviMex.Core.Wizard
+{
+    public enum IssueState
+    {
+        NotStarted,
+        Running,
+        Succeeded,
+        Failed
+    }
+}
