@@ -76,12 +76,12 @@ namespace LanviMex.Core.Review
             i.State == "pending_review" || i.State == "rejected" || IsStalledResubmission(i);
 
         /// <summary>
-        /// A resubmission that is still uploading but whose latest review rejected it is treated as
-        /// rejected. It is not treated as in flight.
+        /// A resubmission that is still uploading but whose latest review sent it back
+        /// ("changes_requested") is treated as rejected. It is not treated as in flight.
         /// </summary>
         static bool IsStalledResubmission(IssueSummaryDto i) =>
             i.State == "uploading" && i.Submission > 1 &&
-            i.LatestReview?.Decision == "rejected";
+            i.LatestReview?.Decision == "changes_requested";
 
         public static ReviewCheck For(ModelSnapshot model, IEnumerable<IssueSummaryDto> issues)
         {
