@@ -42,7 +42,7 @@ namespace LanviMex.Revit
 
             // Checked again here, against the live model.
             var findings = Preflight.Run(model, plan, history, null)
-                                    .Where(r => r.Severity == CheckSeverity.Error)
+                                    .Where(r => r.Severity == CheckSeverity.Block)
                                     .ToList();
             if (findings.Count > 0)
             {
