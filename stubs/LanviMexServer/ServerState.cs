@@ -69,7 +69,8 @@ public sealed class ServerState
                 : throw new ArgumentException("No organisation " + organisationId + " in the seed.", nameof(organisationId)));
     }
 
-    static string Now() => DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+    static string Iso(DateTime utc) => utc.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+    static string Now() => Iso(DateTime.UtcNow);
     static string Random(int bytes) => B64Url(RandomNumberGenerator.GetBytes(bytes));
     static string B64Url(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
     static JsonNode? At(JsonNode? n, params string[] path) { foreach (var k in path) n = n is JsonObject o ? o[k] : null; return n; }
@@ -103,8 +104,9 @@ public sealed class ServerState
             if (B64Url(SHA256.HashData(Encoding.ASCII.GetBytes(Str(body, "codeVerifier") ?? ""))) != grant.Challenge)
                 throw Bad("invalid_grant", "The code verifier does not match the code challenge.");
             var token = Random(32);
-            _tokens[token] = (grant.User, DateTime.UtcNow.AddDays(30));
-            return new { token, expiresAt = DateTime.UtcNow.AddDays(30).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"), user = UserDto(grant.User), organisations = Orgs(grant.User) };
+            var expires = DateTime.UtcNow.AddDays(30);
+            _tokens[token] = (grant.User, expires);
+            return new { token, expiresAt = Iso(expires), user = UserDto(grant.User), organisations = Orgs(grant.User) };
         }
     }
 
@@ -283,7 +285,7 @@ public sealed class ServerState
             {
                 var request = new Transmittal(True(body, "transmittal", "includeDwg"), Str(body, "transmittal", "message") ?? "", recipients);
                 if (issue.State == "pending_review") issue.Held = request;
-                else if (issue.State == "issued") sentNow = Send(issue, request);
+                else if (issue.State == "issued") { Send(issue, request); sentNow = true; }
             }
             return Dto(issue, baseUrl, sentNow);
         }
@@ -291,7 +293,7 @@ public sealed class ServerState
 
     // Numbered from the organisation's transmittalNumberTemplate: {n} its next transmittal number,
     // {n:000} the same zero-padded to as many digits as zeros, {project} the project number, {yyyy} the year.
-    bool Send(Issue issue, Transmittal request)
+    void Send(Issue issue, Transmittal request)
     {
         var org = _seed.Organisations.First(o => o.Id == issue.OrgId);
         var project = Project(org, issue.ProjectId);
@@ -306,7 +308,6 @@ public sealed class ServerState
         {
             at = Now(), id = issue.Sent.Id, number, organisationId = org.Id, projectId = project.Id, issueId = issue.Id, issue.Submission, request.IncludeDwg, request.Message, request.Recipients
         }, JsonSerializerOptions.Web) + "\n");
-        return true;
     }
 
     object Dto(Issue i, string baseUrl, bool sentNow = false) => new

@@ -223,13 +223,8 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class ElementSet : IEnumerable<Element>
-    {
-        private readonly List<Element> _items = [];
-        public bool Insert(Element element) { if (_items.Any(e => e.Id == element.Id)) return false; _items.Add(element); return true; }
-        public IEnumerator<Element> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
+    /// <summary>The elements a failed command names; the add-in never fills it.</summary>
+    public class ElementSet { }
 
     public interface IViewSheetSet { ViewSet Views { get; set; } }
 
