@@ -52,6 +52,25 @@ public class JobTests
         Assert.Equal("You cannot issue in this organisation yet.", step.Hint);
         Assert.False(wizard.NextCommand.CanExecute(null));
 
+        // The organisation changed while its projects are still on their way: the first load's
+        // answer neither fills the list nor ends the busy state of the load that replaced it.
+        using var heldSession = new ServerSession(h.Server.Url, new WindowsCredentialStore("LanviMex"), _ => { });
+        var held = new HeldProjects(heldSession);
+        var switching = new WizardViewModel(RevitModelReader.Read(h.Doc), new LocalOutbox(h.Temp.Path("out")), null!, null, null, held).Project;
+        await switching.Initialised;
+        var settled = 0;
+        switching.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(switching.Hint)) settled++; };
+        switching.SelectedOrganisation = switching.Organisations[0];
+        switching.SelectedOrganisation = switching.Organisations[1];
+        var before = settled;
+        held.Release("org-1");
+        await Until(() => settled > before);
+        Assert.True(switching.IsBusy);
+        Assert.Empty(switching.Projects);
+        held.Release("org-2");
+        await Until(() => !switching.IsBusy);
+        Assert.Equal(new[] { "proj-2210" }, switching.Projects.Select(p => p.Id));
+
         // The sign-in is kept: the wizard opens on the server next time, signed in.
         var again = h.Wizard();
         await again.Project.Initialised;

@@ -145,3 +145,24 @@ public sealed class Harness : IAsyncDisposable
         Temp.Dispose();
     }
 }
+
+/// <summary>A real session whose project lists each wait until the test releases that organisation.</summary>
+public sealed class HeldProjects(LanviMex.Core.Server.IServerSession inner) : LanviMex.Core.Server.IServerSession
+{
+    readonly System.Collections.Concurrent.ConcurrentDictionary<string, TaskCompletionSource> _held = new();
+    TaskCompletionSource Held(string id) => _held.GetOrAdd(id, _ => new(TaskCreationOptions.RunContinuationsAsynchronously));
+    public void Release(string organisationId) => Held(organisationId).SetResult();
+
+    public string ServerUrl => inner.ServerUrl;
+    public bool HasStoredSignIn => inner.HasStoredSignIn;
+    public Task<LanviMex.Core.Server.MeDto> ResumeAsync(CancellationToken ct) => inner.ResumeAsync(ct);
+    public Task<LanviMex.Core.Server.MeDto> SignInAsync(CancellationToken ct) => inner.SignInAsync(ct);
+    public void SignOut() => inner.SignOut();
+    public IIssueDestination Destination(ProjectBinding binding) => inner.Destination(binding);
+
+    public async Task<List<LanviMex.Core.Server.ProjectDto>> ProjectsAsync(string id, CancellationToken ct)
+    {
+        await Held(id).Task;
+        return await inner.ProjectsAsync(id, ct);
+    }
+}

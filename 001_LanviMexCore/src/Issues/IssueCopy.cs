@@ -67,9 +67,9 @@ namespace LanviMex.Core.Issues
                     + @"or a full path such as P:\Projects\...";
 
             // Backslash is the separator and stays allowed. The drive colon has already passed the
-            // shape test above.
-            if (value.IndexOfAny(@"*?""<>|/".ToCharArray()) >= 0)
-                return @"The folder can't contain / * ? "" < > or |.";
+            // shape test above, so any colon after the prefix is refused.
+            if (value.IndexOfAny(@"*?""<>|/".ToCharArray()) >= 0 || value.IndexOf(':', 2) >= 0)
+                return @"The folder can't contain / : * ? "" < > or |.";
             // This catches any {...} that is still left, including names that were never tokens,
             // such as {Phase}.
             var leftover = Regex.Match(value, @"\{[^}]*\}");

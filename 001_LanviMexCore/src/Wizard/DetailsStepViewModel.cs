@@ -334,8 +334,9 @@ namespace LanviMex.Core.Wizard
 
         void RefreshCopyFolder()
         {
-            // A folder the user typed, or a missing project, leaves the current text alone.
-            if (_copyFolderEdited || _loadedFor == null) return;
+            // A folder the user typed, or a missing project, leaves the current text alone, though
+            // its error may still change with the copy choice.
+            if (_copyFolderEdited || _loadedFor == null) { Raise(nameof(CopyFolderError)); return; }
             // Resolved with the reason and today's date, which is why a change of reason
             // re-resolves it.
             _copyFolder = _copyTemplate.Trim().Length == 0 ? ""

@@ -31,8 +31,8 @@ public sealed class ProfilesViewModel : ObservableObject
 
     internal ProfilesViewModel()
     {
-        // The returned task is discarded; DeleteAsync puts its failures in Error instead of
-        // throwing them.
+        // The returned task is discarded; DeleteAsync puts its failures in Error, or drops those
+        // for a project since left, instead of throwing them.
         DeleteCommand = new RelayCommand(() => DeleteAsync(), () => Selected != null && !IsBusy);
     }
 
@@ -77,6 +77,8 @@ public sealed class ProfilesViewModel : ObservableObject
         _generation++;
         All.Clear();
         Error = null;
+        // Work for the previous store no longer owns the busy state; a new load sets it again.
+        IsBusy = false;
         _suppress = true;
         Selected = null;
         _suppress = false;
@@ -140,11 +142,14 @@ public sealed class ProfilesViewModel : ObservableObject
         }
         catch (Exception ex)
         {
+            // A failure for the project since left is not shown on the new one.
+            if (generation != _generation) return;
             Error = "LanviMex could not delete the profile: " + ex.Message;
         }
         finally
         {
-            IsBusy = false;
+            // Only while the list is still this project's, so a newer load's busy state stands.
+            if (generation == _generation) IsBusy = false;
         }
     }
 

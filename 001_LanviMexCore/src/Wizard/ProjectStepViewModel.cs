@@ -293,7 +293,11 @@ namespace LanviMex.Core.Wizard
             var org = SelectedOrganisation; if (_session == null || org == null) return;
             await Busy("Loading " + org.Name + "'s projects", async ct =>
             {
-                foreach (var p in await _session.ProjectsAsync(org.Id, ct)) Projects.Add(p);
+                var run = _busyRun;
+                var projects = await _session.ProjectsAsync(org.Id, ct);
+                // A newer load, for the organisation chosen since, owns the list.
+                if (run != _busyRun) return;
+                foreach (var p in projects) Projects.Add(p);
                 // A bound project id the server no longer lists leaves no project selected.
                 _selectedProject = select != null ? Projects.FirstOrDefault(p => p.Id == select) : null;
                 Raise(nameof(SelectedProject));
@@ -303,16 +307,21 @@ namespace LanviMex.Core.Wizard
             Profiles.Load(Destination as Server.IProfileStore);
         }
 
+        // Numbers each busy operation. Only the latest one reports its error or ends the busy
+        // state, so a load that a change of organisation left behind does neither.
+        private int _busyRun;
+
         private async Task Busy(string text, Func<CancellationToken, Task> work)
         {
+            var run = ++_busyRun;
             // Every busy operation starts by clearing the last error.
             Error = null; BusyText = text; IsBusy = true;
             // Only sign-in work can be cancelled. Outside a sign-in the token is None, so the
             // cancelled message comes only from sign-in.
             try { await work(_signIn?.Token ?? CancellationToken.None); }
-            catch (OperationCanceledException) { Error = "Sign-in was cancelled or timed out."; }
-            catch (Exception ex) { Error = ex.Message; }
-            finally { IsBusy = false; Raise(nameof(Hint)); }
+            catch (OperationCanceledException) { if (run == _busyRun) Error = "Sign-in was cancelled or timed out."; }
+            catch (Exception ex) { if (run == _busyRun) Error = ex.Message; }
+            finally { if (run == _busyRun) IsBusy = false; Raise(nameof(Hint)); }
         }
 
         private void RefreshCommands()

@@ -241,6 +241,7 @@ namespace LanviMex.Core.Wizard
             IsLoading = false;
             LoadError = null;
             All.Clear(); Lists.Clear();
+            Raise(nameof(HasLists));
             Refresh();
         }
 
