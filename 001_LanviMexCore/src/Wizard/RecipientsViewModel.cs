@@ -274,6 +274,7 @@ namespace LanviMex.Core.Wizard
             LoadError = null;
             IsLoading = true;
             All.Clear(); Lists.Clear();
+            Raise(nameof(HasLists));
             _touched = false;
             Refresh();
             try
