@@ -1,5 +1,5 @@
 // A stand-in for the LanviMex server, not the real service, written from the client's calls
-// (001_LanviMexCore/src/Server: LanviMexClient, LanviMexApiShapes, BrowserSignIn, ServerDestination).
+// (LanviMex.Core/src/Server: LanviMexClient, LanviMexApiShapes, BrowserSignIn, ServerDestination).
 // Seed data comes from seed.json beside it, the rest lives in memory, uploads in a folder.
 //   dotnet run --project stubs/LanviMexServer [-- --urls http://127.0.0.1:4100 --seed FILE --uploads FOLDER]
 // Every organisation is unpaid (read-only) unless a test's own code calls ServerState.GrantSeats.
