@@ -32,7 +32,7 @@ public static class RevitModelReader
         foreach (var sheet in new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
                      .OrderBy(s => s.SheetNumber, StringComparer.OrdinalIgnoreCase))
         {
-            var info2 = new SheetInfo
+            var sheetInfo = new SheetInfo
             {
                 Id = sheet.Id.Value,
                 IsPlaceholder = sheet.IsPlaceholder,
@@ -44,18 +44,18 @@ public static class RevitModelReader
             };
             foreach (var revisionId in sheet.GetAllRevisionIds())
             {
-                info2.RevisionIds.Add(revisionId.Value);
-                info2.RevisionCodes[revisionId.Value] = sheet.GetRevisionNumberOnSheet(revisionId) ?? "";
+                sheetInfo.RevisionIds.Add(revisionId.Value);
+                sheetInfo.RevisionCodes[revisionId.Value] = sheet.GetRevisionNumberOnSheet(revisionId) ?? "";
             }
             var current = sheet.GetCurrentRevision();
-            info2.CurrentRevisionId = current == ElementId.InvalidElementId ? null : current.Value;
+            sheetInfo.CurrentRevisionId = current == ElementId.InvalidElementId ? null : current.Value;
             // Only text parameters with a value; a required field is checked by name, ignoring case.
             foreach (var parameter in sheet.GetOrderedParameters())
             {
                 if (parameter.StorageType == StorageType.String && parameter.HasValue)
-                    info2.Fields[parameter.Definition.Name] = parameter.AsString() ?? "";
+                    sheetInfo.Fields[parameter.Definition.Name] = parameter.AsString() ?? "";
             }
-            model.Sheets.Add(info2);
+            model.Sheets.Add(sheetInfo);
         }
 
         model.SheetSets = new FilteredElementCollector(doc).OfClass(typeof(ViewSheetSet)).Cast<ViewSheetSet>()

@@ -19,7 +19,7 @@ public sealed class ProfilesViewModel : ObservableObject
     /// project can neither fill the new project's list nor survive it.</summary>
     private int _generation;
 
-    private bool _isLoading;
+    private bool _isBusy;
     private string? _error;
     private IssueProfileDto? _selected;
     private bool _suppress;
@@ -41,10 +41,10 @@ public sealed class ProfilesViewModel : ObservableObject
 
     public bool IsBusy
     {
-        get => _isLoading;
+        get => _isBusy;
         private set
         {
-            if (Set(ref _isLoading, value)) DeleteCommand.RaiseCanExecuteChanged();
+            if (Set(ref _isBusy, value)) DeleteCommand.RaiseCanExecuteChanged();
         }
     }
 
