@@ -16,7 +16,7 @@ namespace LanviMex.Core.Issues
         public string NewSheetSetName { get; set; }
         public string ReasonForIssue { get; set; } = "";
         public string Notes { get; set; } = "";
-        public string FileNameTemplate { get; set; } = "{SheetNumber}-{SheetName}[{Rev}]";
+        public string FileNameTemplate { get; set; } = Naming.FileNameTemplate.Default;
         /// <summary>
         /// The revision is marked issued unless the caller turns this off.
         /// </summary>

@@ -14,7 +14,7 @@ namespace LanviMex.Core.Wizard
             "For construction"
         };
 
-        public string FileNameTemplate { get; set; } = "{SheetNumber}-{SheetName}[{Rev}]";
+        public string FileNameTemplate { get; set; } = Naming.FileNameTemplate.Default;
 
         public bool ExportDwg { get; set; }
         public string DwgExportSetup { get; set; } = "";
