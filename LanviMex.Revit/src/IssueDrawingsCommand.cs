@@ -82,7 +82,7 @@ public sealed class IssueDrawingsCommand : IExternalCommand
     /// </summary>
     internal static string ToolVersion =>
         typeof(IssueDrawingsCommand).Assembly
-            .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()
             ?.InformationalVersion ?? "dev";
 
     /// <summary>

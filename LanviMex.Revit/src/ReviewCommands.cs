@@ -43,14 +43,14 @@ public sealed class ReviewStatusCommand : IExternalCommand
             // The async calls run on the thread pool while Revit's thread waits.
             // ConfigureAwait(false) keeps them from resuming on that blocked thread, which would
             // deadlock.
-            var issues = System.Threading.Tasks.Task.Run(async () =>
+            var issues = Task.Run(async () =>
             {
                 using var session = new ServerSession(
                     binding.ServerUrl,
                     new WindowsCredentialStore("LanviMex"),
                     IssueDrawingsCommand.OpenLocation);
                 // Three minutes leaves time for an interactive sign-in.
-                using var timeout = new System.Threading.CancellationTokenSource(TimeSpan.FromMinutes(3));
+                using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(3));
                 // A null result means no stored sign-in could be resumed, so the user is asked to
                 // sign in.
                 if (await session.ResumeAsync(timeout.Token).ConfigureAwait(false) is null)
@@ -152,7 +152,7 @@ public static class ReviewSync
         }
     }
 
-    private static async Task CheckInBackground(Document doc, ProjectBinding binding, Core.Issues.ModelSnapshot model)
+    private static async Task CheckInBackground(Document doc, ProjectBinding binding, ModelSnapshot model)
     {
         try
         {
@@ -282,7 +282,7 @@ public static class ReviewSync
             var id = new ElementId(wanted.Id);
             // Revisions that are gone or already issued are skipped, so asking again later is
             // harmless.
-            if (doc.GetElement(id) is not Autodesk.Revit.DB.Revision revision || revision.Issued)
+            if (doc.GetElement(id) is not Revision revision || revision.Issued)
                 continue;
             // Checked before opening a transaction, so the owner can be named instead of showing a
             // Revit failure.

@@ -19,7 +19,7 @@ namespace LanviMex.Core.Issues
         /// A 32-character hex GUID with no hyphens. It is also used as a folder name by Retain, so
         /// it must stay free of path characters.
         /// </summary>
-        public string IssueId { get; set; } = System.Guid.NewGuid().ToString("N");
+        public string IssueId { get; set; } = Guid.NewGuid().ToString("N");
         /// <summary>
         /// Kept in UTC. LocalOutbox converts it to local time only for the folder name.
         /// </summary>

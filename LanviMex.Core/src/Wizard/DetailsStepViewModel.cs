@@ -402,7 +402,7 @@ namespace LanviMex.Core.Wizard
                 // The template is parsed again on every read; a FormatException message becomes
                 // the error.
                 try { Naming.FileNameTemplate.Parse(FileNameTemplate); return null; }
-                catch (System.FormatException ex) { return ex.Message; }
+                catch (FormatException ex) { return ex.Message; }
             }
         }
 
@@ -433,7 +433,7 @@ namespace LanviMex.Core.Wizard
                             ProjectNumber = _model.ProjectNumber
                         }) + (ExportDwg ? ".pdf and .dwg" : ".pdf"));
                     }
-                    catch (System.FormatException ex) { result.Add(row.Number + ": " + ex.Message); }
+                    catch (FormatException ex) { result.Add(row.Number + ": " + ex.Message); }
                 }
                 // For example, five selected sheets give three names and "and 2 more".
                 var more = _selectedSheets().Count - result.Count;

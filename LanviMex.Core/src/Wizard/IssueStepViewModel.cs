@@ -121,7 +121,7 @@ namespace LanviMex.Core.Wizard
 
             try
             {
-                CopyFolder = await System.Threading.Tasks.Task.Run(() => IssueCopy.CopyKept(retained, wanted));
+                CopyFolder = await Task.Run(() => IssueCopy.CopyKept(retained, wanted));
                 _copyRetained = null;
                 CopyWarning = null;
             }

@@ -70,7 +70,7 @@ namespace LanviMex.Core.Wizard
                 Changed();
                 // With a local destination, or no project chosen yet, this loads null and so
                 // clears the profiles.
-                Profiles.Load(_useServer ? Destination as Server.IProfileStore : null);
+                Profiles.Load(_useServer ? Destination as IProfileStore : null);
                 // The sign-in check runs at most once per step. Busy catches its errors, so the
                 // task can be dropped.
                 if (_useServer && !_resumed) _ = ResumeAsync();
@@ -111,7 +111,7 @@ namespace LanviMex.Core.Wizard
         public ProjectDto? SelectedProject
         {
             get => _selectedProject;
-            set { if (!Set(ref _selectedProject, value)) return; Changed(); Profiles.Load(Destination as Server.IProfileStore); }
+            set { if (!Set(ref _selectedProject, value)) return; Changed(); Profiles.Load(Destination as IProfileStore); }
         }
 
         /// <summary>Why issuing is off here, if it is. Null when it is fine.</summary>
@@ -304,7 +304,7 @@ namespace LanviMex.Core.Wizard
             });
             // This runs after the load even if it failed. With no project, Destination is null and
             // the profiles are cleared.
-            Profiles.Load(Destination as Server.IProfileStore);
+            Profiles.Load(Destination as IProfileStore);
         }
 
         // Numbers each busy operation. Only the latest one reports its error or ends the busy

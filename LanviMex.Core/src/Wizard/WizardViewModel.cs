@@ -324,7 +324,7 @@ namespace LanviMex.Core.Wizard
             var destination = Project.Destination;
 
             // The transmittal goes with the issue to the server.
-            var transmitter = destination as Server.ITransmittalDestination;
+            var transmitter = destination as ITransmittalDestination;
             if (transmitter != null)
             {
                 // Set before Execute so the transmittal travels with the issue.
